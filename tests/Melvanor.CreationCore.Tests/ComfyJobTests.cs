@@ -106,7 +106,7 @@ public class ComfyJobTests
         CreationJob queued = await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight" }, None);
         Assert.Equal("Cancelled", (await test.Queue.Cancel(projectId, queued.Id, None)).State);
 
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"), 1500);
+        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"), 3000);
         test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url });
         using HttpClient http = new() { BaseAddress = new Uri(url) };
         CreationJob other = new("0123456789abcdef0123456789abcdef", projectId, new CreationRecipe { Prompt = "Busy" }, test.Workspace.Settings, DateTimeOffset.UtcNow);
