@@ -77,14 +77,14 @@ public static class Program
         app.MapPost("/prompt", async (HttpRequest request) =>
         {
             JsonObject? graph = (await JsonNode.ParseAsync(request.Body))?["prompt"] as JsonObject;
-            if (graph == null || graph.All(n => n.Value?["class_type"]?.GetValue<string>() != "SaveImage"))
+            if (graph == null || graph.All(n => Type(n.Value) != "SaveImage"))
             {
                 return Results.BadRequest(new { error = new { message = "Send a prompt graph with a SaveImage output." } });
             }
 
             foreach ((string id, JsonNode? node) in graph)
             {
-                string? type = node?["class_type"]?.GetValue<string>();
+                string? type = Type(node);
                 if (!Nodes.Contains(type))
                 {
                     return Results.BadRequest(new { error = new { message = $"Node {id} has an unknown class_type {type}." } });
@@ -206,8 +206,8 @@ public static class Program
     /// </summary>
     private static JsonObject Render(int number, JsonObject graph, string input, string output)
     {
-        JsonNode? Find(string type) => graph.Select(n => n.Value).FirstOrDefault(n => n?["class_type"]?.GetValue<string>() == type);
-        string saveId = graph.First(n => n.Value?["class_type"]?.GetValue<string>() == "SaveImage").Key;
+        JsonNode? Find(string type) => graph.Select(n => n.Value).FirstOrDefault(n => Type(n) == type);
+        string saveId = graph.First(n => Type(n.Value) == "SaveImage").Key;
         JsonNode? load = Find("LoadImage");
         SKBitmap? image;
         if (load != null)
@@ -250,6 +250,8 @@ public static class Program
             }
         };
     }
+
+    private static string? Type(JsonNode? node) => node?["class_type"]?.GetValue<string>();
 
     /// <summary>The full path of a file below root, or null when the name leaves it.</summary>
     private static string? Inside(string root, string relative)

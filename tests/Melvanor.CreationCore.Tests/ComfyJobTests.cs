@@ -16,16 +16,15 @@ public class ComfyJobTests
     public async Task Readiness_is_ready_with_the_shipped_models_and_names_each_missing_model()
     {
         using TestWorkspace test = new();
-        (WebApplication shipped, string shippedUrl) = await StandIn(Path.Combine(test.Folder, "comfy"));
-        (WebApplication empty, string emptyUrl) = await StandIn(Path.Combine(test.Folder, "comfy"), 50,
-            Directory.CreateDirectory(Path.Combine(test.Folder, "no-models")).FullName);
-        CreationSettings settings = test.Workspace.Settings with { ComfyUrl = shippedUrl };
+        WebApplication shipped = await test.StandIn();
+        CreationSettings settings = test.Workspace.Settings;
+        WebApplication empty = await test.StandIn(50, Directory.CreateDirectory(Path.Combine(test.Folder, "no-models")).FullName);
         using (ComfyLocalClient client = new(settings))
         {
             Assert.True((await client.Readiness(settings, None)).Ready);
         }
 
-        using (ComfyLocalClient client = new(settings with { ComfyUrl = emptyUrl }))
+        using (ComfyLocalClient client = new(test.Workspace.Settings))
         {
             CreationReadiness readiness = await client.Readiness(settings, None);
             Assert.False(readiness.Ready);
@@ -41,8 +40,7 @@ public class ComfyJobTests
     public async Task Generate_job_is_submitted_rendered_and_stored_with_its_receipts()
     {
         using TestWorkspace test = new();
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"), 300);
-        test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url });
+        WebApplication app = await test.StandIn(300);
         string projectId = test.ProjectId();
         CreationJob job = await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight", Width = 256, Height = 320 }, None);
         await test.Queue.Tick(None);
@@ -64,8 +62,7 @@ public class ComfyJobTests
     public async Task Recheck_collects_a_finished_job_leaves_a_complete_one_and_refuses_one_without_a_ComfyUI_id()
     {
         using TestWorkspace test = new();
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"));
-        test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url });
+        WebApplication app = await test.StandIn();
         string projectId = test.ProjectId();
         CreationJob job = await test.Work(await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight" }, None), j => j.State == "Waiting");
         await Task.Delay(600);
@@ -81,8 +78,7 @@ public class ComfyJobTests
     public async Task Edit_and_QwenRemove_jobs_upload_the_reference_and_keep_its_size()
     {
         using TestWorkspace test = new();
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"));
-        test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url });
+        WebApplication app = await test.StandIn();
         string projectId = test.ProjectId();
         CreationAsset reference = test.Artwork.Import(projectId, Encode(Paint(64, 96, (new(8, 8, 20, 20), Red)), SKEncodedImageFormat.Png), "Knight", "Character");
         CreationRecipe edit = new() { Operation = "Edit", Prompt = "Add a cape", ReferenceAssetId = reference.Id };
@@ -106,9 +102,8 @@ public class ComfyJobTests
         CreationJob queued = await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight" }, None);
         Assert.Equal("Cancelled", (await test.Queue.Cancel(projectId, queued.Id, None)).State);
 
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"), 3000);
-        test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url });
-        using HttpClient http = new() { BaseAddress = new Uri(url) };
+        WebApplication app = await test.StandIn(3000);
+        using HttpClient http = new() { BaseAddress = new Uri(test.Workspace.Settings.ComfyUrl) };
         CreationJob other = new("0123456789abcdef0123456789abcdef", projectId, new CreationRecipe { Prompt = "Busy" }, test.Workspace.Settings, DateTimeOffset.UtcNow);
         (await http.PostAsJsonAsync("prompt", new { prompt = QwenWorkflow.Build(other, null), client_id = "test" })).EnsureSuccessStatusCode();
 
@@ -142,8 +137,8 @@ public class ComfyJobTests
         CreationJob offline = await test.Work(await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight" }, None));
         Assert.Equal("Failed", offline.State);
 
-        (WebApplication app, string url) = await StandIn(Path.Combine(test.Folder, "comfy"));
-        test.Workspace.Configure(test.Workspace.Settings with { ComfyUrl = url, Vae = "qwen_image_2.1_vae_missing.safetensors" });
+        WebApplication app = await test.StandIn();
+        test.Workspace.Configure(test.Workspace.Settings with { Vae = "qwen_image_2.1_vae_missing.safetensors" });
         CreationJob missing = await test.Work(await test.Queue.Enqueue(projectId, new CreationRecipe { Prompt = "A knight" }, None));
         Assert.Equal(("Failed", "VAE: qwen_image_2.1_vae_missing.safetensors"), (missing.State, missing.Message));
         await app.StopAsync();

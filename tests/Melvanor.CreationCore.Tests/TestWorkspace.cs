@@ -64,12 +64,14 @@ public sealed class TestWorkspace : IDisposable
         return port;
     }
 
-    /// <summary>Starts the ComfyUI stand-in on a free loopback port.</summary>
-    public static async Task<(WebApplication App, string Url)> StandIn(string data, int renderMs = 50,
-        string? models = null)
+    /// <summary>
+    /// Starts the ComfyUI stand-in on a free loopback port, with its data in this folder, and points
+    /// the workspace at it.
+    /// </summary>
+    public async Task<WebApplication> StandIn(int renderMs = 50, string? models = null)
     {
         string url = "http://127.0.0.1:" + FreePort();
-        List<string> args = ["--urls", url, "--data", data, "--render-ms", renderMs.ToString()];
+        List<string> args = ["--urls", url, "--data", Path.Combine(Folder, "comfy"), "--render-ms", renderMs.ToString()];
         if (models != null)
         {
             args.AddRange(["--models", models]);
@@ -77,7 +79,8 @@ public sealed class TestWorkspace : IDisposable
 
         WebApplication app = ComfyStandIn.Program.Create(args.ToArray());
         await app.StartAsync();
-        return (app, url);
+        Workspace.Configure(Workspace.Settings with { ComfyUrl = url });
+        return app;
     }
 
     /// <summary>
