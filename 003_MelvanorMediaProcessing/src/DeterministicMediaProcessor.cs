@@ -20,9 +20,9 @@ public sealed class DeterministicMediaProcessor
             .Select(p => p.Y * width + p.X).ToArray();
         if (seeds.Length == 0)
         {
-            seeds = Enumerable.Range(0, width * height)
-                .Where(i => i % width == 0 || i % width == width - 1 || i < width || i >= width * (height - 1))
-                .ToArray();
+            seeds = Enumerable.Range(0, width).SelectMany(x => new[] { x, (height - 1) * width + x })
+                .Concat(Enumerable.Range(0, height).SelectMany(y => new[] { y * width, y * width + width - 1 }))
+                .Distinct().ToArray();
         }
 
         MediaRgbColor key = recipe.AutoDetectKeyColor
