@@ -145,7 +145,7 @@ public sealed class LocalArtwork
                                     .Select(j => new
                                     {
                                         job = j.Id, recipe = j.Recipe, model = j.Settings.DiffusionModel,
-                                        textEncoder = j.Settings.TextEncoder, vae = j.Settings.Vae, pipeline = "qwen-image-2.1-local-v1"
+                                        textEncoder = j.Settings.TextEncoder, vae = j.Settings.Vae, pipeline = QwenWorkflow.Version
                                     }).ToArray()
                                 : null
                         }, LocalWorkspace.Json);
