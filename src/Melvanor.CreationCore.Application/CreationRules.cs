@@ -18,7 +18,7 @@ public static class CreationRules
         // Generate and Edit need a nonblank prompt; the remove operations may leave it empty, but
         // not null.
         if (recipe.Operation is "Generate" or "Edit") Text(recipe.Prompt, "Prompt", 12000);
-        // Checked apart from line 19 so removal operations still reject a null or overlong prompt.
+        // Checked apart from the prompt check above so removal operations still reject a null or overlong prompt.
         if (recipe.Prompt is null || recipe.Prompt.Length > 12000) throw new ArgumentException("Use a prompt shorter than 12,000 characters.");
         // Every operation except Generate works from an existing image, so it needs a reference.
         if (recipe.Operation != "Generate" && string.IsNullOrWhiteSpace(recipe.ReferenceAssetId)) throw new ArgumentException("Choose a reference image first.");
