@@ -37,10 +37,9 @@ public sealed class LocalArtwork
         }
 
         MediaPixelBuffer image = Decode(bytes);
-        SkiaMediaCodec codec = new();
         // Every import is re-encoded to PNG, so stored files never keep the source format or
         // metadata, and the hash covers the PNG actually written.
-        byte[] png = codec.EncodePng(image);
+        byte[] png = new SkiaMediaCodec().EncodePng(image);
         // A job result reuses the job id as its asset id, so importing a job again replaces the
         // same file and record.
         string id = jobId ?? Guid.NewGuid().ToString("N");
